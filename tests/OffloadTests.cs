@@ -5,6 +5,7 @@ namespace SmartOnlineOnly.Tests
     using Microsoft.Win32;
     using Xunit;
 
+    [Collection("Host")]
     public class OffloadTests
     {
         private const long MB = TestHost.MB;

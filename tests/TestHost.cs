@@ -1,6 +1,3 @@
-// The tests share the process environment, the registry and the provider processes.
-[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
-
 namespace SmartOnlineOnly.Tests
 {
     using System;
@@ -15,6 +12,22 @@ namespace SmartOnlineOnly.Tests
     /// process and the programs it starts. Sync roots are made with the provider stand-in in
     /// stubs/bin, which the README's test command builds and loads.
     /// </summary>
+    /// <summary>
+    /// The tests share the process environment, the registry and the provider processes, so they
+    /// run one at a time in one collection, which stops the providers and removes the temporary
+    /// folder when it is done.
+    /// </summary>
+    [CollectionDefinition("Host")]
+    public sealed class HostCollection : ICollectionFixture<HostCollection>, IDisposable
+    {
+        public void Dispose()
+        {
+            TestHost.StopProvider("Dropbox");
+            TestHost.StopProvider("OneDrive");
+            if (Directory.Exists(TestHost.Root)) { Directory.Delete(TestHost.Root, true); }
+        }
+    }
+
     internal static class TestHost
     {
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "smartonlineonly-tests-" + Process.GetCurrentProcess().Id);
@@ -25,12 +38,6 @@ namespace SmartOnlineOnly.Tests
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
-            AppDomain.CurrentDomain.ProcessExit += delegate
-            {
-                StopProvider("Dropbox");
-                StopProvider("OneDrive");
-                Directory.Delete(Root, true);
-            };
         }
 
         /// <summary>

@@ -12,6 +12,7 @@ namespace SmartOnlineOnly.Tests
     /// The window as Program runs it (Application.Run on an STA thread), under Xvfb. Each test
     /// drives it on the UI thread once it has loaded, and ends it with the tray's Exit.
     /// </summary>
+    [Collection("Host")]
     public class WindowTests
     {
         private const long MB = TestHost.MB;
@@ -167,11 +168,14 @@ namespace SmartOnlineOnly.Tests
             Assert.Contains("Log opened.", File.ReadAllText(AppConfig.LogPath));
         }
 
+        // The Run entry is the user's own registry; whatever was there is put back.
         [Fact]
-        public void UninstallAfterYesDeletesTheSettingsAndQuits()
+        public void UninstallAfterYesRemovesTheStartupEntryAndTheSettingsAndQuits()
         {
             TestHost.Reset();
             new AppConfig().Save();
+            bool before = Installer.IsAutoStartEnabled();
+            Installer.SetAutoStart(true);
             Exception failure = RunWindowUntilQuit(false, delegate(MainForm form)
             {
                 // The question is modal; Yes is clicked from the UI thread's message loop.
@@ -187,7 +191,10 @@ namespace SmartOnlineOnly.Tests
                 answer.Start();
                 Click(form, "Uninstall");
             });
+            bool after = Installer.IsAutoStartEnabled();
+            Installer.SetAutoStart(before);
             Assert.Null(failure);
+            Assert.False(after);
             Assert.False(Directory.Exists(AppConfig.FolderPath));
         }
 
