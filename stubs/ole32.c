@@ -1,7 +1,7 @@
-/* Stand-in for ole32.dll's CoCreateInstance, which Mono's COM activation calls. The one class it
-   knows is Dropbox's evict command (EVICT_COMMAND_CLSID, which provider.cs registers): an
-   IExplorerCommand whose Invoke unpins each placeholder among the items, and so dehydrates it
-   through the cldapi stand-in. */
+/* Stand-in for ole32.dll's CoCreateInstance, which the program calls to create Dropbox's evict
+   command. The one class it knows is that command (EVICT_COMMAND_CLSID, which provider.cs
+   registers): an IExplorerCommand whose Invoke unpins each placeholder among the items, and so
+   dehydrates it through the cldapi stand-in. */
 #include <fcntl.h>
 #include <unistd.h>
 #include "stubs.h"

@@ -246,8 +246,8 @@ namespace SmartOnlineOnly.Tests
             if (failure != null) { throw new Exception("The window's test failed.", failure); }
         }
 
-        // One UI thread for every window, as in the program: Mono posts the await continuations of
-        // all windows to the thread that made the first one.
+        // One UI thread for every window, as in the program: under Mono, the await continuations
+        // of a window made on a later thread never ran.
         private static readonly BlockingCollection<Action> UiWork = StartUiThread();
 
         private static BlockingCollection<Action> StartUiThread()
