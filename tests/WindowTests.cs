@@ -45,9 +45,7 @@ namespace SmartOnlineOnly.Tests
         [Fact]
         public void RunNowOffloadsAndTheSummaryShowsTheTotal()
         {
-            string root = Path.Combine(TestHost.Reset(), "OneDrive");
-            string big = TestHost.MakeFile(root, "big.bin", 20 * MB, 240);
-            TestHost.Register("OneDrive", root);
+            string big = IdleOneDriveFile();
             RunWindow(false, delegate(MainForm form)
             {
                 WaitForSummary(form, "Preview:");
@@ -82,9 +80,7 @@ namespace SmartOnlineOnly.Tests
         [Fact]
         public void ScheduleRunsOnlyWhileRunsAreEnabled()
         {
-            string root = Path.Combine(TestHost.Reset(), "OneDrive");
-            TestHost.MakeFile(root, "big.bin", 20 * MB, 240);
-            TestHost.Register("OneDrive", root);
+            IdleOneDriveFile();
             RunWindow(false, delegate(MainForm form)
             {
                 WaitForSummary(form, "Preview:");
@@ -118,9 +114,7 @@ namespace SmartOnlineOnly.Tests
         [Fact]
         public void UncheckingAFolderDisablesItAndCheckingItEnablesIt()
         {
-            string root = Path.Combine(TestHost.Reset(), "OneDrive");
-            TestHost.MakeFile(root, "big.bin", 20 * MB, 240);
-            TestHost.Register("OneDrive", root);
+            string root = Path.GetDirectoryName(IdleOneDriveFile());
             RunWindow(false, delegate(MainForm form)
             {
                 WaitForSummary(form, "Preview:");
@@ -215,9 +209,7 @@ namespace SmartOnlineOnly.Tests
         [Fact]
         public void BackgroundStartHidesTheWindowAndRuns()
         {
-            string root = Path.Combine(TestHost.Reset(), "OneDrive");
-            string big = TestHost.MakeFile(root, "big.bin", 20 * MB, 240);
-            TestHost.Register("OneDrive", root);
+            string big = IdleOneDriveFile();
             RunWindow(true, delegate(MainForm form)
             {
                 WaitForSummary(form, "Last run: Offloaded 1 files");
@@ -234,6 +226,15 @@ namespace SmartOnlineOnly.Tests
             byte[] head = new byte[4];
             using (FileStream fs = File.OpenRead(png)) { fs.Read(head, 0, 4); }
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, head);
+        }
+
+        // A registered OneDrive root, with no other roots, holding one 20 MB file idle for ten days.
+        private static string IdleOneDriveFile()
+        {
+            string root = Path.Combine(TestHost.Reset(), "OneDrive");
+            string big = TestHost.MakeFile(root, "big.bin", 20 * MB, 240);
+            TestHost.Register("OneDrive", root);
+            return big;
         }
 
         private static void RunWindow(bool background, Action<MainForm> drive)
