@@ -302,9 +302,9 @@ namespace SmartOnlineOnly
 
         private void MainForm_FormClosing(object sender, FormClosingEventArgs e)
         {
-            // A normal close hides to the tray. The balloon hint appears only on the first hide of
-            // each session.
-            if (!_reallyExit && string.IsNullOrEmpty(_screenshotPath))
+            // A close by the user hides to the tray, while a sign-out or shutdown is let through.
+            // The balloon hint appears only on the first hide of each session.
+            if (!_reallyExit && string.IsNullOrEmpty(_screenshotPath) && e.CloseReason == CloseReason.UserClosing)
             {
                 e.Cancel = true;
                 Hide();

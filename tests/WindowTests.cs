@@ -203,6 +203,11 @@ namespace SmartOnlineOnly.Tests
                 Assert.False(form.IsDisposed);
                 ClickTray(form, "Open Smart Online-Only");
                 Assert.True(form.Visible);
+
+                // A sign-out or shutdown is not held back by the hide to the tray.
+                FormClosingEventArgs shutdown = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+                typeof(Form).GetMethod("OnFormClosing", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { shutdown });
+                Assert.False(shutdown.Cancel);
             });
         }
 
