@@ -8,8 +8,8 @@ using System.Windows.Forms;
 namespace SmartOnlineOnly
 {
     /// <summary>
-    /// Main window that also hosts the tray icon and the schedule timer. Closing it only hides it,
-    /// unless ExitApp was called or a screenshot path was given.
+    /// Main window that also hosts the tray icon and the schedule timer. A user's close only hides
+    /// it, unless ExitApp was called or a screenshot path was given.
     /// </summary>
     public sealed class MainForm : Form
     {
