@@ -82,65 +82,65 @@ namespace SmartOnlineOnly
             {
                 bool enabled = !cfg.DisabledRoots.Contains(root.LocalPath);
                 bool running = CloudInterop.IsProviderRunning(root.Kind);
-                RootScanResult rr = new RootScanResult();
-                rr.Root = root;
-                rr.Enabled = enabled;
-                rr.ProviderRunning = running;
+                RootScanResult rootResult = new RootScanResult();
+                rootResult.Root = root;
+                rootResult.Enabled = enabled;
+                rootResult.ProviderRunning = running;
                 if (onProgress != null) { onProgress("Scanning " + root.DisplayName + "..."); }
-                ScanRoot(root.LocalPath, smallBytes, mediumBytes, cfg.MediumKeepHours, cfg.LargeKeepHours, nowUtc, rr);
-                report.TotalLocalBytes += rr.LocalBytes;
+                ScanRoot(root.LocalPath, smallBytes, mediumBytes, cfg.MediumKeepHours, cfg.LargeKeepHours, nowUtc, rootResult);
+                report.TotalLocalBytes += rootResult.LocalBytes;
                 if (enabled)
                 {
-                    report.TotalEligibleBytes += rr.EligibleBytes;
-                    report.TotalEligibleCount += rr.EligiblePaths.Count;
+                    report.TotalEligibleBytes += rootResult.EligibleBytes;
+                    report.TotalEligibleCount += rootResult.EligiblePaths.Count;
                 }
-                if (!dryRun && enabled && running && rr.EligiblePaths.Count > 0)
+                if (!dryRun && enabled && running && rootResult.EligiblePaths.Count > 0)
                 {
-                    if (onProgress != null) { onProgress("Offloading " + rr.EligiblePaths.Count + " files (" + FormatBytes(rr.EligibleBytes) + ") from " + root.DisplayName + "..."); }
-                    int ev = 0, fl = 0;
+                    if (onProgress != null) { onProgress("Offloading " + rootResult.EligiblePaths.Count + " files (" + FormatBytes(rootResult.EligibleBytes) + ") from " + root.DisplayName + "..."); }
+                    int evicted = 0, failed = 0;
                     // The Dropbox evict command is a COM shell command; it is invoked on a
                     // dedicated STA thread.
                     if (root.Kind == CloudProviderKind.Dropbox && root.EvictCommandClsid != null)
                     {
-                        System.Guid clsid = root.EvictCommandClsid.Value;
+                        Guid clsid = root.EvictCommandClsid.Value;
                         // The STA thread works on its own copy of the list.
-                        List<string> pathsCopy = new List<string>(rr.EligiblePaths);
+                        List<string> pathsCopy = new List<string>(rootResult.EligiblePaths);
                         Exception staEx = null;
-                        // ev and fl are written by this thread and read only after Join.
+                        // evicted and failed are written by this thread and read only after Join.
                         Thread t = new Thread(delegate()
                         {
-                            try { ev = CloudInterop.EvictDropboxFiles(clsid, pathsCopy, 15, out fl); }
+                            try { evicted = CloudInterop.EvictDropboxFiles(clsid, pathsCopy, 15, out failed); }
                             catch (Exception ex) { staEx = ex; }
                         });
                         t.SetApartmentState(ApartmentState.STA);
                         t.Start();
                         t.Join();
-                        // When the call throws, ev stays 0, so every path counts as failed.
-                        if (staEx != null) { AppConfig.AppendLog("ERROR evicting " + root.DisplayName + ": " + staEx.Message); fl = pathsCopy.Count - ev; }
+                        // When the call throws, evicted stays 0, so every path counts as failed.
+                        if (staEx != null) { AppConfig.AppendLog("ERROR evicting " + root.DisplayName + ": " + staEx.Message); failed = pathsCopy.Count - evicted; }
                     }
                     else
                     {
-                        foreach (string p in rr.EligiblePaths)
+                        foreach (string p in rootResult.EligiblePaths)
                         {
-                            if (CloudInterop.SetUnpinnedNative(p)) { ev++; } else { fl++; }
+                            if (CloudInterop.SetUnpinnedNative(p)) { evicted++; } else { failed++; }
                         }
                     }
-                    rr.EvictedCount = ev;
-                    rr.FailedCount = fl;
+                    rootResult.EvictedCount = evicted;
+                    rootResult.FailedCount = failed;
                     // scale byte estimate by success ratio
-                    if (rr.EligiblePaths.Count > 0)
+                    if (rootResult.EligiblePaths.Count > 0)
                     {
                         // Eviction is counted per file, so bytes are estimated as if all files
                         // were the same size: 200 eligible totalling 1 GB with 150 evicted gives
                         // 0.75 GB.
-                        double ratio = (double)ev / (double)rr.EligiblePaths.Count;
-                        rr.EvictedBytes = (long)(rr.EligibleBytes * ratio);
+                        double ratio = (double)evicted / rootResult.EligiblePaths.Count;
+                        rootResult.EvictedBytes = (long)(rootResult.EligibleBytes * ratio);
                     }
-                    report.TotalEvictedCount += rr.EvictedCount;
-                    report.TotalEvictedBytes += rr.EvictedBytes;
-                    report.TotalFailedCount += rr.FailedCount;
+                    report.TotalEvictedCount += rootResult.EvictedCount;
+                    report.TotalEvictedBytes += rootResult.EvictedBytes;
+                    report.TotalFailedCount += rootResult.FailedCount;
                 }
-                report.Roots.Add(rr);
+                report.Roots.Add(rootResult);
             }
 
             // Overwritten so the report carries the finish time rather than the start time.
@@ -162,7 +162,7 @@ namespace SmartOnlineOnly
 
         // Iterative DirectoryInfo/FileInfo enumeration; does not descend into symlinks/junctions
         // and skips the .dropbox.cache and .git folders.
-        private static void ScanRoot(string rootPath, long smallBytes, long mediumBytes, double mediumKeepHours, double largeKeepHours, DateTime nowUtc, RootScanResult rr)
+        private static void ScanRoot(string rootPath, long smallBytes, long mediumBytes, double mediumKeepHours, double largeKeepHours, DateTime nowUtc, RootScanResult rootResult)
         {
             Stack<string> stack = new Stack<string>();
             stack.Push(rootPath);
@@ -177,33 +177,33 @@ namespace SmartOnlineOnly
                         long size = CloudInterop.GetOnDiskBytes(fi.FullName);
                         // Files with no bytes on disk are not counted at all.
                         if (size <= 0) { continue; }
-                        rr.LocalFileCount++;
-                        rr.LocalBytes += size;
+                        rootResult.LocalFileCount++;
+                        rootResult.LocalBytes += size;
 
                         int pinState, syncState;
                         bool isCf = CloudInterop.TryGetPlaceholderState(fi.FullName, out pinState, out syncState);
                         if (!isCf)
                         {
-                            rr.UnsyncedSkippedCount++;
+                            rootResult.UnsyncedSkippedCount++;
                             continue;
                         }
 
                         if (pinState == 1)
                         {
-                            rr.PinnedKeptCount++;
+                            rootResult.PinnedKeptCount++;
                             continue;
                         }
                         if (syncState != 1)
                         {
-                            rr.UnsyncedSkippedCount++;
+                            rootResult.UnsyncedSkippedCount++;
                             continue;
                         }
 
                         // Files below the small limit are kept whatever their age.
                         if (size < smallBytes)
                         {
-                            rr.SmallKeptCount++;
-                            rr.SmallKeptBytes += size;
+                            rootResult.SmallKeptCount++;
+                            rootResult.SmallKeptBytes += size;
                             continue;
                         }
 
@@ -218,13 +218,13 @@ namespace SmartOnlineOnly
                         // A file exactly at the keep time is already eligible.
                         if (hoursOld >= keepHours)
                         {
-                            rr.EligiblePaths.Add(fi.FullName);
-                            rr.EligibleBytes += size;
+                            rootResult.EligiblePaths.Add(fi.FullName);
+                            rootResult.EligibleBytes += size;
                         }
                         else
                         {
-                            rr.RecentKeptCount++;
-                            rr.RecentKeptBytes += size;
+                            rootResult.RecentKeptCount++;
+                            rootResult.RecentKeptBytes += size;
                         }
                     }
 
