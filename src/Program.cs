@@ -52,12 +52,12 @@ namespace SmartOnlineOnly
             // Checked before every other mode, so it overrides the rest.
             if (uninstall)
             {
-                DialogResult u = MessageBox.Show(
+                DialogResult answer = MessageBox.Show(
                     "Remove Smart Online-Only from startup and delete its settings?\n\nYour cloud files and folders will NOT be touched.",
                     "Uninstall Smart Online-Only",
                     MessageBoxButtons.YesNo,
                     MessageBoxIcon.Question);
-                if (u == DialogResult.Yes)
+                if (answer == DialogResult.Yes)
                 {
                     Installer.UninstallSelf();
                     MessageBox.Show("Smart Online-Only has been uninstalled.", "Uninstall Complete", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -70,14 +70,14 @@ namespace SmartOnlineOnly
             if (runOnce || dryRun)
             {
                 AppConfig cfg = AppConfig.Load();
-                RunReport rep = OffloadEngine.Execute(cfg, dryRun, null);
+                RunReport report = OffloadEngine.Execute(cfg, dryRun, null);
                 string msg =
                     "Mode=" + (dryRun ? "DryRun" : "RunOnce") +
-                    " | Roots=" + rep.Roots.Count +
-                    " | Local=" + OffloadEngine.FormatBytes(rep.TotalLocalBytes) +
-                    " | Eligible=" + rep.TotalEligibleCount + " (" + OffloadEngine.FormatBytes(rep.TotalEligibleBytes) + ")" +
-                    " | Offloaded=" + rep.TotalEvictedCount + " (" + OffloadEngine.FormatBytes(rep.TotalEvictedBytes) + ")" +
-                    " | Failed=" + rep.TotalFailedCount;
+                    " | Roots=" + report.Roots.Count +
+                    " | Local=" + OffloadEngine.FormatBytes(report.TotalLocalBytes) +
+                    " | Eligible=" + report.TotalEligibleCount + " (" + OffloadEngine.FormatBytes(report.TotalEligibleBytes) + ")" +
+                    " | Offloaded=" + report.TotalEvictedCount + " (" + OffloadEngine.FormatBytes(report.TotalEvictedBytes) + ")" +
+                    " | Failed=" + report.TotalFailedCount;
                 AppConfig.AppendLog(msg);
                 string outFile = null;
                 for (int i = 0; i < args.Length - 1; i++)
@@ -92,7 +92,7 @@ namespace SmartOnlineOnly
                     // Overwrites any existing file.
                     File.WriteAllText(outFile, msg + Environment.NewLine);
                 }
-                return rep.TotalFailedCount > 0 ? 2 : 0;
+                return report.TotalFailedCount > 0 ? 2 : 0;
             }
 
             bool createdNew;
